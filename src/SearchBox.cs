@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace welvevel._0
+{
+    public partial class SearchBox : UserControl
+    {
+        public SearchBox()
+        {
+            InitializeComponent();
+        }
+    }
+}
