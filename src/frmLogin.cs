@@ -1,4 +1,6 @@
 using System;
+using System.Net.Http;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace welvevel._0
@@ -30,14 +32,14 @@ namespace welvevel._0
             txtSenha = new TextBox { Location = new System.Drawing.Point(62, 161), Width = 220, Font = new System.Drawing.Font("Segoe UI", 10), BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = true };
 
             Button btnEntrar = new Button { Text = "ENTRAR", Location = new System.Drawing.Point(62, 205), Size = new System.Drawing.Size(220, 32), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(230, 230, 230) };
-            btnEntrar.Click += (s, e) => Entrar();
+            btnEntrar.Click += async (s, e) => await Entrar();
             this.AcceptButton = btnEntrar; // ENTRAR também com Enter
 
             lblStatus = new Label { Text = "", Location = new System.Drawing.Point(62, 250), AutoSize = true, ForeColor = System.Drawing.Color.DimGray, Font = new System.Drawing.Font("Segoe UI", 8) };
             this.Controls.AddRange(new Control[] { picHeader, picUsuario, txtUsuario, picSenha, txtSenha, btnEntrar, lblStatus });
         }
 
-        private void Entrar()
+        private async Task Entrar()
         {
             if (string.IsNullOrWhiteSpace(txtUsuario.Text) || string.IsNullOrEmpty(txtSenha.Text)) {
                 lblStatus.Text = "Informe usuário e senha.";
@@ -50,6 +52,12 @@ namespace welvevel._0
             frmViewer.FormClosed += (s, e) => this.Close(); // fechar o visualizador encerra o programa
             this.Hide();
             frmViewer.Show();
+
+            // Baixa o documento do R2 só para a memória, nunca para o disco
+            try {
+                using (HttpClient http = new HttpClient())
+                    viewer.AbrirPdfDoR2Seguro(await http.GetByteArrayAsync(Properties.Settings.Default.UrlPdfR2));
+            } catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -12,16 +14,27 @@ namespace welvevel._0.Tests
 {
     public class TelasTests : IDisposable
     {
+        private static readonly byte[] Documento = { 0x25, 0x50, 0x44, 0x46, 0x00, 0xFF, 0x7E, 0x3F };
         private readonly frmLogin login = new frmLogin();
+        private readonly HttpListener r2 = new HttpListener();
 
         public TelasTests()
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            string url = $"http://localhost:{((IPEndPoint)livre.LocalEndpoint).Port}/";
+            livre.Stop();
+            r2.Prefixes.Add(url);
+            r2.Start();
+            r2.GetContextAsync().ContinueWith(t => { t.Result.Response.OutputStream.Write(Documento, 0, Documento.Length); t.Result.Response.Close(); });
+            Properties.Settings.Default["UrlPdfR2"] = url + "documento.pdf";
             login.Show();
         }
 
         public void Dispose()
         {
+            r2.Close();
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         }
 
@@ -45,7 +58,12 @@ namespace welvevel._0.Tests
             return Application.OpenForms.Cast<Form>().SingleOrDefault(f => f != login);
         }
 
-        private static CoreWebView2 Pagina(Form visualizador) => Todos<WebView2>(visualizador).Single().CoreWebView2;
+        private static CoreWebView2 Pagina(Form visualizador)
+        {
+            CoreWebView2 pagina = Todos<WebView2>(visualizador).Single().CoreWebView2;
+            Aguardar(() => pagina.Scripts.Any(s => s.StartsWith("loadPdf(")));
+            return pagina;
+        }
 
         [Fact]
         public void EntrarSemSenhaFicaNoLoginEAvisa()
@@ -56,12 +74,13 @@ namespace welvevel._0.Tests
         }
 
         [Fact]
-        public void EntrarComUsuarioESenhaAbreOVisualizador()
+        public void EntrarComUsuarioESenhaAbreOVisualizadorComODocumentoDoR2()
         {
             Form visualizador = Entrar("ana", "segredo");
             Assert.Equal(DockStyle.Fill, Todos<PdfViewerControl>(visualizador).Single().Dock);
             Assert.True(visualizador.Visible);
             Assert.False(login.Visible);
+            Assert.Equal(new[] { $"loadPdf('{Convert.ToBase64String(Documento)}')" }, Pagina(visualizador).Scripts);
             visualizador.Close();
             Assert.True(login.IsDisposed);
         }
@@ -71,9 +90,10 @@ namespace welvevel._0.Tests
         {
             Form visualizador = Entrar("ana", "segredo");
             CoreWebView2 pagina = Pagina(visualizador);
+            int antes = pagina.Scripts.Count;
             Botao(visualizador, "+").PerformClick();
             Botao(visualizador, "-").PerformClick();
-            Assert.Equal(new[] { "changeZoom(0.2)", "changeZoom(-0.2)" }, pagina.Scripts);
+            Assert.Equal(new[] { "changeZoom(0.2)", "changeZoom(-0.2)" }, pagina.Scripts.Skip(antes));
         }
 
         [Fact]
@@ -81,9 +101,10 @@ namespace welvevel._0.Tests
         {
             Form visualizador = Entrar("ana", "segredo");
             CoreWebView2 pagina = Pagina(visualizador);
+            int antes = pagina.Scripts.Count;
             Botao(visualizador, "BUSCAR").PerformClick();
             Application.DoEvents();
-            Assert.Empty(pagina.Scripts);
+            Assert.Equal(antes, pagina.Scripts.Count);
             Assert.False(Todos<ListBox>(visualizador).Single().Parent.Visible);
         }
     }

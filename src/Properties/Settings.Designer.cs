@@ -11,5 +11,14 @@ namespace welvevel._0.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8787/documento.pdf")]
+        public string UrlPdfR2 {
+            get {
+                return ((string)(this["UrlPdfR2"]));
+            }
+        }
     }
 }
