@@ -36,10 +36,10 @@ namespace welvevel._0
             btnBuscar.Click += async (s, e) => await ExecutarVarredura();
 
             Button btnIn = new Button { Text = "+", Location = new System.Drawing.Point(225, 8), Size = new System.Drawing.Size(30, 28), FlatStyle = FlatStyle.Flat };
-            btnIn.Click += async (s, e) => await webView.CoreWebView2.ExecuteScriptAsync("changeZoom(0.2)");
+            btnIn.Click += async (s, e) => { if (_isReady) await webView.CoreWebView2.ExecuteScriptAsync("changeZoom(0.2)"); };
 
             Button btnOut = new Button { Text = "-", Location = new System.Drawing.Point(260, 8), Size = new System.Drawing.Size(30, 28), FlatStyle = FlatStyle.Flat };
-            btnOut.Click += async (s, e) => await webView.CoreWebView2.ExecuteScriptAsync("changeZoom(-0.2)");
+            btnOut.Click += async (s, e) => { if (_isReady) await webView.CoreWebView2.ExecuteScriptAsync("changeZoom(-0.2)"); };
 
             lblStatus = new Label { Text = "", Location = new System.Drawing.Point(300, 14), AutoSize = true, ForeColor = System.Drawing.Color.DimGray, Font = new System.Drawing.Font("Segoe UI", 8) };
             pnlTop.Controls.AddRange(new Control[] { txtBusca, btnBuscar, btnIn, btnOut, lblStatus });
@@ -130,8 +130,9 @@ namespace welvevel._0
                 AjustarLayoutWebView();
                 return; 
             }
+            if (!_isReady) return;
             string rawResponse = await webView.CoreWebView2.ExecuteScriptAsync($"findInPdf({JsonSerializer.Serialize(t)})");
-            var res = JsonSerializer.Deserialize<List<SearchResult>>(JsonSerializer.Deserialize<string>(rawResponse));
+            var res = JsonSerializer.Deserialize<List<SearchResult>>(JsonSerializer.Deserialize<string>(rawResponse) ?? "[]");
 
             lstResultados.Items.Clear();
             if (res != null && res.Count > 0) {

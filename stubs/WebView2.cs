@@ -55,8 +55,13 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            CoreWebView2 = new CoreWebView2(() => NavigationCompleted?.Invoke(this, EventArgs.Empty));
-            return Task.FromResult(0);
+            // Como no WebView2, o CoreWebView2 só existe quando a inicialização termina, mais tarde.
+            TaskCompletionSource<int> pronto = new TaskCompletionSource<int>();
+            SynchronizationContext.Current.Post(_ => {
+                CoreWebView2 = new CoreWebView2(() => NavigationCompleted?.Invoke(this, EventArgs.Empty));
+                pronto.SetResult(0);
+            }, null);
+            return pronto.Task;
         }
     }
 }

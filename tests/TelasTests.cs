@@ -60,9 +60,9 @@ namespace welvevel._0.Tests
 
         private static CoreWebView2 Pagina(Form visualizador)
         {
-            CoreWebView2 pagina = Todos<WebView2>(visualizador).Single().CoreWebView2;
-            Aguardar(() => pagina.Scripts.Any(s => s.StartsWith("loadPdf(")));
-            return pagina;
+            WebView2 web = Todos<WebView2>(visualizador).Single();
+            Aguardar(() => web.CoreWebView2?.Scripts.Any(s => s.StartsWith("loadPdf(")) == true);
+            return web.CoreWebView2;
         }
 
         [Fact]
@@ -89,6 +89,7 @@ namespace welvevel._0.Tests
         public void ZoomEntregaChangeZoomAPagina()
         {
             Form visualizador = Entrar("ana", "segredo");
+            Botao(visualizador, "+").PerformClick(); // a página ainda inicializa
             CoreWebView2 pagina = Pagina(visualizador);
             int antes = pagina.Scripts.Count;
             Botao(visualizador, "+").PerformClick();
@@ -97,14 +98,23 @@ namespace welvevel._0.Tests
         }
 
         [Fact]
-        public void BuscarVazioNaoChamaAPaginaNemMostraResultados()
+        public void BuscarVazioOuSemAchadosNaoMostraResultados()
         {
             Form visualizador = Entrar("ana", "segredo");
+            TextBox busca = Todos<TextBox>(visualizador).Single();
+            busca.Text = "Contrato";
+            Botao(visualizador, "BUSCAR").PerformClick(); // a página ainda inicializa
             CoreWebView2 pagina = Pagina(visualizador);
+            busca.Text = "";
             int antes = pagina.Scripts.Count;
             Botao(visualizador, "BUSCAR").PerformClick();
             Application.DoEvents();
             Assert.Equal(antes, pagina.Scripts.Count);
+            busca.Text = "Contrato";
+            Botao(visualizador, "BUSCAR").PerformClick(); // a página responde "null", como sem o pdf.js
+            Application.DoEvents();
+            Assert.Equal("findInPdf(\"Contrato\")", pagina.Scripts.Last());
+            Assert.Contains(Todos<Label>(visualizador), l => l.Text == "0 encontrados.");
             Assert.False(Todos<ListBox>(visualizador).Single().Parent.Visible);
         }
     }
