@@ -11,7 +11,7 @@ namespace welvevel._0
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // 2. Inicia a aplicação pelo formulário de login
+            // Inicia a aplicação pelo formulário de login
             Application.Run(new frmLogin());
         }
     }
